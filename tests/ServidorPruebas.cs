@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
@@ -30,22 +31,30 @@ namespace Tachan.Tests
             });
         }
 
+        // Un servidor como el de la bandeja, con lo que llega anotado.
+        static void ConServidor(Action<Servidor, List<Recibido>> prueba)
+        {
+            Servidor servidor = new Servidor(Datos.Identidad());
+            List<Recibido> llegadas = new List<Recibido>();
+            servidor.Llegada += llegadas.Add;
+            servidor.Arrancar();
+            try { prueba(servidor, llegadas); }
+            finally { servidor.Apagar(); }
+        }
+
         [Fact]
         public void Un_secreto_sirve_para_un_solo_intento()
         {
-            Servidor servidor = new Servidor(Datos.Identidad());
-            int agotados = 0;
-            servidor.SecretoAgotado += () => agotados++;
-            servidor.Arrancar();
-            try
+            ConServidor((servidor, llegadas) =>
             {
+                int agotados = 0;
+                servidor.SecretoAgotado += () => agotados++;
                 string viejo = servidor.AbrirVinculo(), nuevo = servidor.AbrirVinculo();
                 Assert.Equal(1, Entorno.Celular(estado, "vincular", viejo, "Moto"));
                 Assert.Equal(1, agotados);
                 Assert.Equal(1, Entorno.Celular(estado, "vincular", nuevo, "Moto"));
                 Assert.Empty(Datos.Dispositivos);
-            }
-            finally { servidor.Apagar(); }
+            });
         }
 
         [Fact]
@@ -71,11 +80,7 @@ namespace Tachan.Tests
         [Fact]
         public void Un_token_equivocado_o_un_id_desconocido_no_guardan_nada()
         {
-            Servidor servidor = new Servidor(Datos.Identidad());
-            List<Recibido> llegadas = new List<Recibido>();
-            servidor.Llegada += llegadas.Add;
-            servidor.Arrancar();
-            try
+            ConServidor((servidor, llegadas) =>
             {
                 Assert.Equal(0, Entorno.Celular(estado, "vincular", servidor.AbrirVinculo(), "Moto"));
                 string bien = File.ReadAllText(estado), id = Datos.Dispositivos.Single().Id;
@@ -85,28 +90,24 @@ namespace Tachan.Tests
                 Assert.Equal(1, Entorno.Celular(estado, "enviar", estado));
                 Assert.Empty(llegadas);
                 Assert.False(Directory.Exists(Datos.Recibidos));
-            }
-            finally { servidor.Apagar(); }
+            });
         }
 
         [Fact]
         public void Un_archivo_con_el_mismo_nombre_no_pisa_al_anterior()
         {
-            Servidor servidor = new Servidor(Datos.Identidad());
-            List<Recibido> llegadas = new List<Recibido>();
-            servidor.Llegada += llegadas.Add;
-            servidor.Arrancar();
-            try
+            string nota = Path.Combine(Entorno.CarpetaNueva(), "nota.txt");
+            ConServidor((servidor, llegadas) =>
             {
                 Assert.Equal(0, Entorno.Celular(estado, "vincular", servidor.AbrirVinculo(), "Moto"));
-                File.WriteAllText(Path.Combine(Path.GetDirectoryName(estado), "nota.txt"), "uno");
-                Assert.Equal(0, Entorno.Celular(estado, "enviar", Path.Combine(Path.GetDirectoryName(estado), "nota.txt")));
-                File.WriteAllText(Path.Combine(Path.GetDirectoryName(estado), "nota.txt"), "dos");
-                Assert.Equal(0, Entorno.Celular(estado, "enviar", Path.Combine(Path.GetDirectoryName(estado), "nota.txt")));
+                foreach (string texto in new[] { "uno", "dos" })
+                {
+                    File.WriteAllText(nota, texto);
+                    Assert.Equal(0, Entorno.Celular(estado, "enviar", nota));
+                }
                 Assert.Equal(new[] { "uno", "dos" }, llegadas.Select(r => File.ReadAllText(r.Ruta)));
                 Assert.Equal(Path.Combine(Datos.Recibidos, "nota (2).txt"), llegadas[1].Ruta);
-            }
-            finally { servidor.Apagar(); }
+            });
         }
     }
 }
