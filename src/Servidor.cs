@@ -191,7 +191,8 @@ namespace Tachan
             int b;
             while ((b = s.ReadByte()) != '\n')
             {
-                if (b < 0) return linea.Length == 0 ? null : throw new IOException("cortado");
+                if (b < 0 && linea.Length == 0) return null;
+                if (b < 0) throw new IOException("cortado");
                 linea.WriteByte((byte)b);
             }
             return Encoding.UTF8.GetString(linea.ToArray());
