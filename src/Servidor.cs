@@ -76,8 +76,7 @@ namespace Tachan
 
         public string AbrirVinculo()
         {
-            byte[] nuevo = new byte[6];
-            using (RandomNumberGenerator azar = RandomNumberGenerator.Create()) azar.GetBytes(nuevo);
+            byte[] nuevo = Azar(6);
             lock (this) secreto = nuevo;
             return CodigoVinculo.Armar(MiIp(), Puerto, nuevo, Datos.Huella(certificado).Take(10).ToArray());
         }
@@ -85,6 +84,13 @@ namespace Tachan
         public void CerrarVinculo()
         {
             lock (this) secreto = null;
+        }
+
+        static byte[] Azar(int largo)
+        {
+            byte[] bytes = new byte[largo];
+            using (RandomNumberGenerator azar = RandomNumberGenerator.Create()) azar.GetBytes(bytes);
+            return bytes;
         }
 
         // La dirección IPv4 de este equipo en su red; sin red, la local.
@@ -150,9 +156,7 @@ namespace Tachan
             SecretoAgotado?.Invoke();
             if (!bien) return "no";
 
-            byte[] azar = new byte[16];
-            using (RandomNumberGenerator r = RandomNumberGenerator.Create()) r.GetBytes(azar);
-            string token = Datos.Hex(azar);
+            string token = Datos.Hex(Azar(16));
             Dispositivo d = new Dispositivo { Id = Guid.NewGuid().ToString("N"), Nombre = nombre, HuellaToken = Datos.HashToken(token) };
             lock (Datos.Cerrojo) Datos.Dispositivos.Add(d);
             Datos.GuardarDispositivos();

@@ -82,6 +82,13 @@ namespace Tachan.Tests
             }
         }
 
+        // El celular se vincula con el enlace que muestra la ventana de la bandeja.
+        public static void VincularConLaVentana(Bandeja bandeja, string estado)
+        {
+            bandeja.AbrirVinculo();
+            Assert.Equal(0, Celular(estado, "vincular", File.ReadAllText(Path.Combine(Datos.Carpeta, "enlace.txt")), "Moto"));
+        }
+
         // Lo que pegaría otro programa: el texto del portapapeles, con xclip.
         public static string Pegado()
         {

@@ -33,8 +33,7 @@ namespace Tachan.Tests
             string estado = Path.Combine(Entorno.CarpetaNueva(), "celu.json");
             Entorno.ConBandeja(bandeja =>
             {
-                bandeja.AbrirVinculo();
-                Assert.Equal(0, Entorno.Celular(estado, "vincular", File.ReadAllText(Path.Combine(Datos.Carpeta, "enlace.txt")), "Moto"));
+                Entorno.VincularConLaVentana(bandeja, estado);
                 Assert.True(Entorno.Esperar(() => Application.OpenForms.OfType<VentanaVinculo>().Count() == 0));
 
                 ContextMenuStrip menu = Entorno.Menu(bandeja);

@@ -20,8 +20,7 @@ namespace Tachan.Tests
         {
             Entorno.ConBandeja(bandeja =>
             {
-                bandeja.AbrirVinculo();
-                Assert.Equal(0, Entorno.Celular(estado, "vincular", File.ReadAllText(Path.Combine(Datos.Carpeta, "enlace.txt")), "Moto"));
+                Entorno.VincularConLaVentana(bandeja, estado);
 
                 Assert.True(Entorno.Esperar(() => !Application.OpenForms.OfType<VentanaVinculo>().Any()));
                 Assert.True(Entorno.Esperar(() => Application.OpenForms.OfType<Aviso>().Any(a => a.Visible && a.Controls.OfType<Label>().Any(l => l.Text == Textos.T("listo") + ": Moto"))));
@@ -64,8 +63,7 @@ namespace Tachan.Tests
             using (Bitmap b = new Bitmap(320, 200)) b.Save(foto);
             Entorno.ConBandeja(bandeja =>
             {
-                bandeja.AbrirVinculo();
-                Assert.Equal(0, Entorno.Celular(estado, "vincular", File.ReadAllText(Path.Combine(Datos.Carpeta, "enlace.txt")), "Moto"));
+                Entorno.VincularConLaVentana(bandeja, estado);
                 Assert.Equal(0, Entorno.Celular(estado, "enviar", "--texto", "hola"));
                 Assert.Equal(0, Entorno.Celular(estado, "enviar", foto));
 
