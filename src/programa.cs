@@ -144,8 +144,8 @@ namespace Tachan {
 					UseShellExecute = true
 				};
 				// Relaunches this executable elevated with --firewall, which Main handles and then
-				// exits. It does not wait for the elevated copy to finish.
-				using (Process.Start(psi)) { }
+				// exits. It waits for the elevated copy so the caller's check sees the rule.
+				using (var p = Process.Start(psi)) p?.WaitForExit();
 			}
 			catch (System.ComponentModel.Win32Exception) { }
 		}
