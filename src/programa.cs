@@ -35,7 +35,7 @@ namespace Tachan {
 				return;
 			}
 
-			var otroPrograma = false;
+			var hayQueMudarse = false;
 
 			// The mutex is requested as owned, and primero tells whether this process got it. The
 			// "abrir" event lets a second launch ask the running instance to show the pairing
@@ -51,15 +51,15 @@ namespace Tachan {
 
 				// Checked only after holding the mutex, so two launches never both try to move the
 				// install.
-				otroPrograma = Instalador.HaceFalta;
+				hayQueMudarse = Instalador.HaceFalta;
 
-				if (!otroPrograma) Correr(senal, argumentos);
+				if (!hayQueMudarse) Correr(senal, argumentos);
 			}
 
 			// Runs after both handles are disposed, so the mutex is free. If the move does not
 			// hand over to another copy, this process takes the mutex again and runs from where it
 			// is.
-			if (otroPrograma && !Instalador.Mudarse()) {
+			if (hayQueMudarse && !Instalador.Mudarse()) {
 				using (new Mutex(true, NombreUnico("instancia")))
 				using (var senal = new EventWaitHandle(false, EventResetMode.AutoReset, NombreUnico("abrir"))) {
 					Correr(senal, argumentos);
@@ -108,7 +108,7 @@ namespace Tachan {
 
 	static class Firewall {
 
-		static string Regla => "Tachan";
+		const string Regla = "Tachan";
 
 		static int Netsh(string argumentos) {
 			var psi = new ProcessStartInfo("netsh.exe", argumentos) {
@@ -208,8 +208,8 @@ namespace Tachan {
 			// 19845 samples at 44100 Hz is 0.45 s, exactly when the last notes end (0.1 + 0.35).
 			const int muestras = 19845;
 
-			var los_bits = new MemoryStream();
-			var escritor = new BinaryWriter(los_bits);
+			var wav = new MemoryStream();
+			var escritor = new BinaryWriter(wav);
 			escritor.Write(Encoding.ASCII.GetBytes("RIFF"));
 			// RIFF size is the 36 header bytes after this field plus the data bytes: 36 + 39690.
 			escritor.Write(36 + muestras * 2);
@@ -235,8 +235,8 @@ namespace Tachan {
 				escritor.Write((short)(senal * 5200));
 			}
 			// Rewound so SoundPlayer and ToArray read the whole file.
-			los_bits.Position = 0;
-			return los_bits;
+			wav.Position = 0;
+			return wav;
 		}
 	}
 
@@ -257,11 +257,11 @@ namespace Tachan {
 			// The hidden control owns the UI thread's handle. Reading Handle forces it to exist
 			// before any server or wait thread calls BeginInvoke on it.
 			hilo.CreateControl();
-			var al_cerrar = hilo.Handle;
+			_ = hilo.Handle;
 
 			servidor = new Servidor(Datos.Identidad());
 			// Server events arrive on other threads and are marshalled to the UI thread here.
-			servidor.Llegada += r => hilo.BeginInvoke(new Action(() => Lleno(r)));
+			servidor.Llegada += r => hilo.BeginInvoke(new Action(() => AlLlegar(r)));
 			servidor.Vinculado += d => hilo.BeginInvoke(new Action(() => AlVincular(d)));
 			servidor.SecretoAgotado += () => hilo.BeginInvoke(new Action(() => ventana?.Refrescar()));
 			servidor.Arrancar();
@@ -304,21 +304,19 @@ namespace Tachan {
 				if (e.Button == MouseButtons.Left) AbrirVinculoOCarpeta();
 			};
 
-			var al_abrir = new Thread(() => {
+			new Thread(() => {
 				// Each time another launch sets "abrir", the pairing window is brought up. The
 				// AutoReset event handles one request per Set.
 				while (senal.WaitOne())
 					hilo.BeginInvoke(new Action(AbrirVinculo));
-			}) { IsBackground = true };
-			al_abrir.Start();
+			}) { IsBackground = true }.Start();
 
-			var al_salir = new Thread(() => {
+			new Thread(() => {
 				using (var cierre = new EventWaitHandle(false, EventResetMode.AutoReset, Programa.NombreUnico("cerrar"))) {
 					// Set by a newer version asking this instance to exit and free the mutex.
 					if (cierre.WaitOne()) hilo.BeginInvoke(new Action(Salir));
 				}
-			}) { IsBackground = true };
-			al_salir.Start();
+			}) { IsBackground = true }.Start();
 
 			Prueba.Enganchar(this, servidor);
 
@@ -402,7 +400,7 @@ namespace Tachan {
 			Sonido.Sonar();
 			aviso.MostrarTexto(Textos.T("listo") + ": " + d.Nombre);
 		}
-		public void Lleno(Recibido r) {
+		public void AlLlegar(Recibido r) {
 			tanda.Add(r);
 			// Restarting the timer batches arrivals: delivery happens EsperaTandaMs (700 ms) after
 			// the last image, not the first.
@@ -555,7 +553,7 @@ namespace Tachan {
 			renovar.Start();
 			Refrescar();
 
-			var controles = new Thread(() => {
+			var consulta = new Thread(() => {
 				// The netsh query runs off the UI thread so the window isn't held up.
 				var permitido = Firewall.Permitido();
 				try {
@@ -565,8 +563,8 @@ namespace Tachan {
 				}
 			}) { IsBackground = true };
 			// BeginInvoke needs the handle, so the thread waits for it to exist.
-			if (IsHandleCreated) controles.Start();
-			else HandleCreated += (s, e) => controles.Start();
+			if (IsHandleCreated) consulta.Start();
+			else HandleCreated += (s, e) => consulta.Start();
 
 			FormClosed += (s, e) => renovar.Stop();
 		}
@@ -574,9 +572,9 @@ namespace Tachan {
 		public void Refrescar() {
 			// A new code every MinutosValidez minutes, and also when the server reports the secret
 			// used up.
-			var elQr = servidor.AbrirVinculo();
-			var enlace = "https://pelvaza.com/tachan/#c=" + elQr + "&n=" + Uri.EscapeDataString(Environment.MachineName);
-			codigo.Text = elQr;
+			var nuevoCodigo = servidor.AbrirVinculo();
+			var enlace = "https://pelvaza.com/tachan/#c=" + nuevoCodigo + "&n=" + Uri.EscapeDataString(Environment.MachineName);
+			codigo.Text = nuevoCodigo;
 			// The previous QR bitmap is released before being replaced.
 			qr.Image?.Dispose();
 			qr.Image = Qr.Crear(enlace).Imagen(8, 3);
