@@ -109,25 +109,24 @@ namespace Tachan
                         {
                             // FromHbitmap pierde el canal alfa: se copian los
                             // bytes tal cual a un mapa de bits que lo tiene.
-                            Bitmap g = new Bitmap(paso.Width, paso.Height, PixelFormat.Format32bppArgb);
-                            BitmapData g2 = new BitmapData();
-                            Rectangle R= new Rectangle(0, 0, paso.Width, paso.Height);
-                            BitmapData d = paso.LockBits(R,
+                            Bitmap copia = new Bitmap(paso.Width, paso.Height, PixelFormat.Format32bppArgb);
+                            Rectangle area = new Rectangle(0, 0, paso.Width, paso.Height);
+                            BitmapData origen = paso.LockBits(area,
                                 ImageLockMode.ReadOnly, paso.PixelFormat);
                             try
                             {
-                                g2 = g.LockBits(R,
+                                BitmapData destino = copia.LockBits(area,
                                     ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
                                 for (int f = 0; f < paso.Height; f++)
                                 {
                                     byte[] fila = new byte[paso.Width * 4];
-                                    System.Runtime.InteropServices.Marshal.Copy(d.Scan0 + f * d.Stride, fila, 0, fila.Length);
-                                    System.Runtime.InteropServices.Marshal.Copy(fila, 0, g2.Scan0 + f * g2.Stride, fila.Length);
+                                    Marshal.Copy(origen.Scan0 + f * origen.Stride, fila, 0, fila.Length);
+                                    Marshal.Copy(fila, 0, destino.Scan0 + f * destino.Stride, fila.Length);
                                 }
-                                g.UnlockBits(g2);
+                                copia.UnlockBits(destino);
                             }
-                            finally { paso.UnlockBits(d); }
-                            return g;
+                            finally { paso.UnlockBits(origen); }
+                            return copia;
                         }
                     }
                     finally { DeleteObject(hbmp); }
